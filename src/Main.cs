@@ -29,7 +29,7 @@ namespace DSPMultiDistributor
             LogManager.LogDebug("DSPMultiDistributor loaded, applying Harmony patches...");
             try
             {
-                Harmony.CreateAndPatchAll(Assembly.GetExecutingAssembly(), null);
+                new Harmony("Zalvebex.DSP.plugin.MultiDistributor").PatchAll(Assembly.GetExecutingAssembly());
                 LogManager.LogDebug("Harmony patches applied successfully.");
             }
             catch (Exception ex)
