@@ -43,7 +43,7 @@ namespace DSPMultiDistributor
 
         [HarmonyPrefix]
         [HarmonyPatch(typeof(UIDispenserWindow), "_OnClose")]
-        public static void UIDispenserWindow_OnClose_Prefix2(UIDispenserWindow __instance)
+        public static void UIDispenserWindow_OnClose_Prefix(UIDispenserWindow __instance)
         {
             LogManager.LogDebug("UIDispenserWindow closed -> calling RefreshDispenserTraffic()");
             // Rebuilds traffic for the planet currently loaded once the window closes, so setting
