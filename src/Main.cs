@@ -103,11 +103,11 @@ namespace DSPMultiDistributor
                     }
                     else if (d.storageMode == EStorageDeliveryMode.Demand)
                     {
-                        for (int index2 = 0; index2 < d.storage.size; index2++)
+                        for (int index = 0; index < d.storage.size; index++)
                         {
-                            int demandItemId = d.storage.grids[index2].filter;
+                            int demandItemId = d.storage.grids[index].filter;
                             if (demandItemId <= 0) continue;
-                            LogManager.LogDebug("    [DEMAND] slot " + index2 + " requests item " + demandItemId);
+                            LogManager.LogDebug("    [DEMAND] slot " + index + " requests item " + demandItemId);
                             for (int supplyIndex = 1; supplyIndex < __instance.dispenserCursor; supplyIndex++)
                             {
                                 DispenserComponent supply = __instance.dispenserPool[supplyIndex];
