@@ -67,8 +67,7 @@ namespace DSPMultiDistributor
                     // Entries whose id does not match the index are treated as free slots in the
                     // pool.
                     if (d == null || d.storage == null || d.id != cursorIndex) continue;
-                    int filter = d.filter;
-                    if (filter != 0) continue; // filtered distributors are handled by game native code
+                    if (d.filter != 0) continue; // filtered distributors are handled by game native code
 
                     // Filterless distributors: pair them one-to-many with matching supply/demand distributors.
                     LogManager.LogDebug("  filterless dispenser " + cursorIndex + " mode=" + d.storageMode + " storageSize=" + d.storage.size);
@@ -126,11 +125,10 @@ namespace DSPMultiDistributor
                         }
                     }
 
-                    int logisticCourierCarries = GameMain.history.logisticCourierCarries;
                     LogManager.LogDebug("  dispenser " + cursorIndex + " calling OnRematchPairs");
                     // Rematching runs for every filterless distributor in supply or demand mode,
                     // using the current courier carry capacity from game history.
-                    d.OnRematchPairs(__instance.factory, __instance.dispenserPool, keyId, logisticCourierCarries);
+                    d.OnRematchPairs(__instance.factory, __instance.dispenserPool, keyId, GameMain.history.logisticCourierCarries);
                 }
                 catch (Exception e)
                 {
